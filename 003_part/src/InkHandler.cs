@@ -181,7 +181,7 @@ public class InkHandler : MonoBehaviour
                 {
                     // "charidN" takes N modulo the awake count, so it always points at an awake
                     // character; with no one awake, this divides by zero.
-                    charIds.Add(requiredSkills[requiredSkills.Count - 1] == Skill.CharId ? (int.Parse(m.Substring(6)) % GameManager.activeCharacters.Count) : -1);
+                    charIds.Add(requiredSkills[requiredSkills.Count - 1] == Skill.CharId ? (int.Parse(m.Trim(' ','$').Substring(6)) % GameManager.activeCharacters.Count) : -1);
                     Character[] characters = GameManager.BestCharacters(requiredSkills, noRepeat,charIds);
                     speaker = characters[0];
                 }
