@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using UnityEngine.XR;
 using static Scenes.Scenes;
 
@@ -14,6 +17,24 @@ namespace Scenes
 			for (var i = 0; i < count; i++)
 				EngineLoop.Frame();
 		}
+
+		// The lines and choice buttons the story canvases show.
+		static string Shown()
+		{
+			var shown = new List<string>();
+			foreach (var canvas in new[] { GameObject.Find("CanvasChar"), GameObject.Find("CanvasNoChar") })
+				for (var i = 0; canvas != null && i < canvas.transform.childCount; i++)
+					shown.Add(string.Join(" ", canvas.transform.GetChild(i).GetComponentsInChildren<Text>().Select(t => t.text)));
+			return string.Join(" | ", shown);
+		}
+
+		static void Click(int frames = 1)
+		{
+			Input.Click();
+			Frames(frames);
+		}
+
+		static Button FirstChoice() => GameObject.Find("Choice(Clone)")?.GetComponent<Button>() ?? GameObject.Find("PlainChoice(Clone)").GetComponent<Button>();
 
 		static int Main(string[] args)
 		{
@@ -123,8 +144,73 @@ namespace Scenes
 					characters.SpawnCharacter(0);
 					Console.WriteLine("spawned " + GameObject.Find("Archer(Clone)"));
 					break;
+				case "story":
+					var ink = Story(out var manager, out var music);
+					EngineLoop.Play();
+					Console.WriteLine("shown: " + Shown());
+					for (var i = 0; i < 7; i++)
+					{
+						Click();
+						Console.WriteLine("shown: " + Shown());
+					}
+					FirstChoice().onClick.Invoke();
+					Console.WriteLine("chose: " + Shown());
+					Click();
+					Click(60);
+					Console.WriteLine("shown: " + Shown() + "; music " + music.GetComponent<AudioSource>().clip.name);
+					Click();
+					Console.WriteLine("cryo open: " + manager.cryoScene.activeSelf);
+					manager.cryoPods[0].gameObject.SendMessage("OnMouseOver");
+					Console.WriteLine("hover: " + manager.cryoText.text);
+					manager.cryoPods[0].gameObject.SendMessage("OnMouseDown");
+					Console.WriteLine("pod 0: " + manager.cryoPods[0].sprite.name + ", " + manager.cryoPods[0].GetComponent<CryoButton>().podText.text.Replace("\n", " "));
+					manager.CryoEnd();
+					Console.WriteLine("after cryo: " + Shown() + "; frozen " + GameManager.frozenCharacters.Count + ", active " + GameManager.activeCharacters.Count);
+					Frames(60);
+					Console.WriteLine("music playing " + music.GetComponent<AudioSource>().isPlaying);
+					Input.PressKey(KeyCode.Space);
+					Frames(1);
+					Click();
+					Console.WriteLine("report: " + Shown());
+					break;
+				case "park":
+					var display = Park(out var walker, out var markers, out var fader);
+					Application.quitting += () => Console.WriteLine("quit");
+					EngineLoop.Play();
+					Frames(1);
+					for (var i = 0; i < 3; i++)
+					{
+						Console.WriteLine(display.gText.text + " (walk speed " + walker.m_WalkSpeed + ")");
+						Click(20);
+					}
+					Console.WriteLine("walk speed " + walker.m_WalkSpeed + ", fade alpha " + fader.image.color.a);
+					foreach (var marker in markers.Take(3))
+					{
+						marker.gameObject.SendMessage("OnTriggerEnter", walker.GetComponent<Collider>());
+						Frames(1);
+						while (display.gText.text != "")
+						{
+							Console.WriteLine(display.gText.text);
+							Click(20);
+						}
+					}
+					Frames(10);
+					Console.WriteLine("markers shown " + markers.Count(m => m != null && m.gameObject.activeSelf) + ", central " + display.centralTriggerDay1.activeSelf + ": " + display.gText.text);
+					while (display.gText.text != "")
+						Click(20);
+					walker.transform.position = new Vector3(50, 0, 50);
+					display.centralTriggerDay1.SendMessage("OnTriggerEnter", walker.GetComponent<Collider>());
+					Frames(1);
+					while (display.gText.text != "")
+						Click(20);
+					Frames(240);
+					Console.WriteLine("day 2: player back at " + walker.transform.position + ", markers shown " + markers.Count(m => m != null && m.gameObject.activeSelf) + ": " + display.gText.text);
+					display.DisplayText(10);
+					Frames(1);
+					Click(200);
+					break;
 				default:
-					Console.WriteLine("Usage: Scenes roulette|player|fan|wheel|movement|button|nbody|loader|characters");
+					Console.WriteLine("Usage: Scenes roulette|player|fan|wheel|movement|button|nbody|loader|characters|story|park");
 					return 1;
 			}
 			return 0;

@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
+using UnityStandardAssets.Characters.FirstPerson;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -111,6 +115,120 @@ namespace Scenes
 			var manager = Add<CharacterManager>("CharacterManager");
 			manager.m_archerObject = new GameObject("Archer");
 			return manager;
+		}
+	
+		static Character Crew(string name, int age, bool traitor, params int[] skills)
+		{
+			return new Character { name = name, age = age, pronoun = "they", possessive = "their", traitor = traitor, skills = skills, color = new Color(skills[1] / 6f, 0, 1), cryoImg = new Sprite { name = name }, portraitImg = new Sprite { name = name } };
+		}
+
+		static Text TextObject(string name, Transform parent = null)
+		{
+			var text = Add<Text>(name);
+			text.transform.SetParent(parent, false);
+			return text;
+		}
+
+		// The cryo ship: crew of four (skill levels Lazy, Science, Leader, Talk, Combat, Survive, Watch), pods, canvases and music.
+		public static InkHandler Story(out GameManager manager, out MusicManager music)
+		{
+			manager = Add<GameManager>("GameManager");
+			manager.characters = new List<Character>
+			{
+				Crew("Ada", 30, false, 6, 1, 3, 2, 5, 4, 6),
+				Crew("Ben", 65, true, 1, 2, 1, 3, 2, 5, 4),
+				Crew("Cy", 40, false, 2, 3, 2, 1, 1, 2, 3),
+				Crew("Dee", 50, false, 3, 4, 4, 4, 3, 1, 1)
+			};
+			manager.npcs = new List<Character> { Crew("Doctor", 60, false, 1, 1, 1, 1, 1, 1, 1) };
+			manager.allCharacters = new List<Character>();
+			manager.storyScene = new GameObject("Story");
+			manager.cryoScene = new GameObject("Cryo");
+			manager.openPod = new Sprite { name = "open" };
+			manager.closedPod = new Sprite { name = "closed" };
+			manager.offPod = new Sprite { name = "off" };
+			manager.cryoText = TextObject("CryoText", manager.cryoScene.transform);
+			manager.cryoPods = new SpriteRenderer[4];
+			manager.cryoChars = new SpriteRenderer[4];
+			for (var i = 0; i < 4; i++)
+			{
+				manager.cryoPods[i] = Add<SpriteRenderer>("Pod" + i, out var pod);
+				pod.transform.SetParent(manager.cryoScene.transform, false);
+				var button = pod.AddComponent<CryoButton>();
+				button.id = i;
+				button.podText = Add<TextMesh>("PodText" + i);
+				button.hoverText = Add<TextMesh>("HoverText" + i);
+				manager.cryoChars[i] = Add<SpriteRenderer>("CryoChar" + i, out var person);
+				person.AddComponent<Collider2D>();
+			}
+			manager.cryoScene.SetActive(false);
+
+			music = Add<MusicManager>("Music");
+			music.allMusics = new[] { new AudioClip { name = "theme" }, new AudioClip { name = "alarm" } };
+			music.fadeDuration = 0.5f;
+			music.fadePause = 0.1f;
+			music.fadeCurve = AnimationCurve.Linear(0, 0, 1, 1);
+
+			var ink = Add<InkHandler>("InkHandler");
+			var assets = Path.Combine(AppContext.BaseDirectory, "Assets");
+			Resources.root = Path.Combine(assets, "Resources");
+			Serialize(ink, "inkJSONAsset", new TextAsset(File.ReadAllText(Path.Combine(assets, "cryo.ink"))));
+			Serialize(ink, "canvasChar", new GameObject("CanvasChar"));
+			Serialize(ink, "canvasNoChar", new GameObject("CanvasNoChar"));
+			Serialize(ink, "portrait", Add<Image>("Portrait"));
+			Serialize(ink, "background", Add<Image>("Background"));
+			Serialize(ink, "textPrefab", TextObject("Line"));
+			Serialize(ink, "textPrefabNoChar", TextObject("NarratorLine"));
+			var choice = Add<Button>("Choice", out var choiceObject);
+			choiceObject.AddComponent<HorizontalLayoutGroup>();
+			TextObject("Text", choiceObject.transform);
+			TextObject("Speaker", choiceObject.transform);
+			Serialize(ink, "buttonPrefab", choice);
+			var plainChoice = Add<Button>("PlainChoice", out var plainObject);
+			plainObject.AddComponent<HorizontalLayoutGroup>();
+			TextObject("Text", plainObject.transform);
+			Serialize(ink, "buttonPrefabNoChar", plainChoice);
+			ink.debugPath = "report";
+			return ink;
+		}
+
+		// The park: the player, the camera, six tale markers, two central triggers, the fader and the text display.
+		public static TextDisplay Park(out FirstPersonController player, out GameTrigger[] markers, out SceneFadeInOut fader)
+		{
+			player = Add<FirstPersonController>("FPSController", out var playerObject);
+			playerObject.AddComponent<Collider>();
+			playerObject.transform.position = new Vector3(1, 2, 3);
+			Add<Camera>("Main Camera", out var cam);
+			cam.tag = "MainCamera";
+			var water = Add<WaterTrigger>("Water");
+			water.player = playerObject;
+			fader = Add<SceneFadeInOut>("Fader");
+			fader.image = Add<Image>("Black");
+			var display = Add<TextDisplay>("TextDisplay");
+			display.gText = Add<Text>("Text");
+			display.waterTrigger = water;
+			display.fps = player;
+			display.fader = fader;
+			markers = new GameTrigger[6];
+			display.triggers = new GameObject[6];
+			for (var i = 0; i < 6; i++)
+			{
+				markers[i] = Add<GameTrigger>("Marker" + i, out display.triggers[i]);
+				markers[i].triggerId = i;
+				markers[i].td = display;
+			}
+			display.centralTriggerDay1 = Central("CentralDay1", 8, display);
+			display.centralTriggerDay2 = Central("CentralDay2", 10, display);
+			return display;
+		}
+
+		static GameObject Central(string name, int dialogue, TextDisplay display)
+		{
+			var trigger = Add<GameTrigger>(name, out var go);
+			trigger.triggerId = dialogue;
+			trigger.td = display;
+			go.SetActive(false);
+			return go;
 		}
 	}
 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -11,10 +12,20 @@ namespace UnityEngine
 	{
 		internal static bool playing;
 
+		// Ends play: destroys every object and, like the engine's domain reload, resets the scripts' static fields.
 		public static void Reset()
 		{
 			foreach (var go in GameObject.all.ToList())
 				go.DestroyTree();
+			var scripts = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(n => n.Name == "UnityEngine"))
+				.SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(MonoBehaviour)) && !t.ContainsGenericParameters);
+			foreach (var type in scripts)
+			{
+				foreach (var field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f => !f.IsLiteral && !f.IsInitOnly))
+					field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+				if (type.TypeInitializer != null)
+					unsafe { ((delegate*<void>)type.TypeInitializer.MethodHandle.GetFunctionPointer())(); }
+			}
 			playing = false;
 			Time.time = 0;
 			Input.Reset();
