@@ -145,12 +145,27 @@ namespace UnityEngine
 	public static class Debug
 	{
 		public static void Log(object message) => Console.WriteLine(message);
+		public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
 		public static void LogError(object message) => Console.WriteLine("Error: " + message);
+	}
+
+	public class UnityException : Exception
+	{
+		public UnityException(string message) : base(message)
+		{
+		}
+	}
+
+	public class ScriptableObject : Object
+	{
 	}
 
 	public static class Application
 	{
 		public static event Action quitting;
+
+		// The project's Assets folder; the editor keeps the current directory at the project root.
+		public static string dataPath => Path.Combine(Directory.GetCurrentDirectory(), "Assets");
 
 		public static void Quit()
 		{
