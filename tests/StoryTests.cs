@@ -86,6 +86,7 @@ namespace Tests
 			EngineLoop.Frame();
 
 			var pod = manager.cryoPods[0];
+			Assert.Equal("Ada", pod.GetComponent<CryoButton>().hoverText.text);
 			pod.gameObject.SendMessage("OnMouseOver");
 			Assert.Equal("Cryogenize Ada", manager.cryoText.text);
 			pod.gameObject.SendMessage("OnMouseDown");
