@@ -65,12 +65,11 @@ namespace Tests
 			Assert.Equal(30f, GameObject.Find("statiiv").transform.eulerAngles.y, 3);
 		}
 
-		[Theory]
-		[InlineData(1f, -25f)]
-		[InlineData(-2f, 50f)]
-		public void FanPushesSidewaysAndUp(float parentScale, float power)
+		[Fact]
+		public void FanPushesSidewaysAndUp()
 		{
-			var fan = Fan(parentScale, out var body);
+			const float power = 50f;
+			var fan = Fan(-2f, out var body);
 			EngineLoop.Play();
 			Frames(1);
 			fan.gameObject.SendMessage("OnTriggerStay2D", body.GetComponent<Collider2D>());

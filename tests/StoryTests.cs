@@ -47,7 +47,7 @@ namespace Tests
 				Assert.Equal(speaker == "Doctor" ? manager.npcs[0].color : manager.characters.Single(c => c.name == speaker).color, Line("CanvasChar").color);
 			}
 			Assert.Equal(" Still Ada.", Line("CanvasChar").text);
-			Assert.Equal(-1, Variables["lastLineId"] is int id && Speaker == "Doctor" ? id : -1);
+			Assert.Equal(0, Variables["lastLineId"]);
 			Click();
 			Assert.Null(Speaker);
 			Assert.Equal("Ada is awake, 4 awake in all.", Line("CanvasNoChar").text);

@@ -32,7 +32,7 @@ namespace Scenes
 		public static player_script Player()
 		{
 			Add<Transform>("statiiv");
-			var player = Add<Rigidbody>("Player", out var go);
+			Add<Rigidbody>("Player", out var go);
 			return go.AddComponent<player_script>();
 		}
 
