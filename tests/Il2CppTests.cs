@@ -26,7 +26,7 @@ namespace Tests
 			Directory.Delete(dir, true);
 		}
 
-		// Writes NAME.dll holding Program.Main, its entry point when entry is set.
+		// Writes NAME.dll holding Program.Main, its entry point when entry is set, and Reset() beside Reset<T>().
 		string Library(string name, bool entry)
 		{
 			var asm = AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition(name, new Version(1, 0)), name, entry ? ModuleKind.Console : ModuleKind.Dll);
@@ -35,6 +35,14 @@ namespace Tests
 			var main = new MethodDefinition("Main", MethodAttributes.Public | MethodAttributes.Static, module.TypeSystem.Void);
 			main.Body.GetILProcessor().Emit(OpCodes.Ret);
 			program.Methods.Add(main);
+			foreach (var generic in new[] { false, true })
+			{
+				var reset = new MethodDefinition("Reset", MethodAttributes.Public | MethodAttributes.Static, module.TypeSystem.Void);
+				if (generic)
+					reset.GenericParameters.Add(new GenericParameter("T", reset));
+				reset.Body.GetILProcessor().Emit(OpCodes.Ret);
+				program.Methods.Add(reset);
+			}
 			module.Types.Add(program);
 			if (entry)
 				asm.EntryPoint = main;
@@ -58,7 +66,9 @@ namespace Tests
 			}
 		}
 
-		string[] Build(params string[] more) => new[] { "--generatedcppdir=gen", "--outputpath=out/game", "--cachedirectory=cache", "--platform=Linux", "Game.dll" }.Concat(more).ToArray();
+		static string[] Build(params string[] more) => BuildAs("out/game", "Game.dll").Concat(more).ToArray();
+
+		static string[] BuildAs(string output, string assembly) => new[] { "--generatedcppdir=gen", "--outputpath=" + output, "--cachedirectory=cache", "--platform=Linux", assembly };
 
 		[Fact]
 		public void HelpListsTheOptions()
@@ -93,13 +103,18 @@ namespace Tests
 		}
 
 		[Fact]
-		public void CompileBuildsAndReusesTheCache()
+		public void CompileBuildsAProgramFromALibraryAndReusesTheCache()
 		{
-			var first = Run(Build());
+			Library("Lib", false);
+			var first = Run(BuildAs("out/lib", "Lib.dll"));
 			Assert.Equal(0, first.code);
-			Assert.True(File.Exists(Path.Combine(dir, "out", "game")));
 			Assert.Contains("1 C++ files, 0 cache hits", first.output);
-			Assert.Contains("1 C++ files, 1 cache hits", Run(Build("--compile-cpp")).output);
+			using (var program = System.Diagnostics.Process.Start(Path.Combine(dir, "out", "lib")))
+			{
+				program.WaitForExit();
+				Assert.Equal(0, program.ExitCode);
+			}
+			Assert.Contains("1 C++ files, 1 cache hits", Run(BuildAs("out/lib", "Lib.dll").Append("--compile-cpp").ToArray()).output);
 		}
 
 		[Fact]
@@ -110,6 +125,9 @@ namespace Tests
 			Assert.Contains("project(Demo CXX)", cmake);
 			Assert.Contains("add_executable(game Game.cpp)", cmake);
 			Assert.False(File.Exists(Path.Combine(dir, "out", "game")));
+
+			Run(BuildAs("out/game.so", "Game.dll").Append("--generate-cmake=Demo").ToArray());
+			Assert.Contains("add_library(game SHARED Game.cpp)", File.ReadAllText(Path.Combine(dir, "gen", "CMakeLists.txt")));
 		}
 
 		[Fact]
@@ -120,7 +138,7 @@ namespace Tests
 			Assert.Contains("Converted: ", File.ReadAllText(Path.Combine(dir, "gen", "statistics.txt")));
 			Assert.Contains("\"name\":\"ConvertAssemblies\"", File.ReadAllText(Path.Combine(dir, "gen", "profile.json")));
 
-			Run(Build("--profiler-report", "--stats-output-dir=stats"));
+			Assert.Contains("C++ files compiled: 0", Run(Build("--enable-stats", "--profiler-report", "--stats-output-dir=stats")).output);
 			Assert.True(File.Exists(Path.Combine(dir, "stats", "profile.json")));
 		}
 
@@ -131,7 +149,8 @@ namespace Tests
 			Assert.Equal(0, run.code);
 			Assert.Contains("**Generated C++ code for `Program::Main`", run.output);
 			Assert.Contains("**GCC assembly code for `Program::Main`", run.output);
-			Assert.Contains(".cfi_endproc\n```", run.output.Replace("\r", ""));
+			Assert.Contains("```\n// System.Void Demo.Program::Main()\nvoid ", run.output.Replace("\r", ""));
+			Assert.Matches(@"```\n\w*Program__Main\w*:\n[^`]*\.cfi_endproc\n```", run.output.Replace("\r", ""));
 		}
 
 		[Fact]

@@ -54,7 +54,7 @@ namespace Unity.IL2CPP
         public void WriteStats(TextWriter writer)
         {
             writer.WriteLine("Conversion: {0} ms", ConversionMilliseconds);
-            writer.WriteLine("C++ files compiled: {0}", CppTotalFiles);
+            writer.WriteLine("C++ files compiled: {0}", CppTotalFiles - CppFileCacheHits);
             writer.WriteLine("C++ file cache hits: {0}", CppFileCacheHits);
         }
     }

@@ -15,6 +15,7 @@ namespace Unity.IL2CPP
         {
             outputDir.EnsureDirectoryExists();
             var written = new List<NPath>();
+            var codes = new List<StringBuilder>();
             var hasMain = false;
             foreach (var path in assemblies.Concat(directories.SelectMany(d => d.Files("*.dll"))))
             {
@@ -24,21 +25,32 @@ namespace Unity.IL2CPP
                     var code = new StringBuilder("// Generated from " + assembly.Name.FullName + "\nextern \"C\" {\n");
                     foreach (var method in assembly.Modules.SelectMany(m => m.GetTypes()).SelectMany(t => t.Methods))
                     {
-                        code.AppendFormat("// {0}\nvoid {1}() {{}}\n", method.FullName, SourceCodeSearcher.FunctionNameFor(assembly.Name.Name + "::" + method.FullName));
+                        code.AppendFormat("// {0}\nvoid {1}() {{}}\n", method.FullName, FunctionNameFor(assembly, method));
                         MethodToSourceFileMap.Instance.Add(method.FullName, file);
                     }
                     code.Append("}\n");
                     var entryPoint = assembly.EntryPoint;
                     if (entryPoint != null && !hasMain && (entryAssemblyName == null || entryAssemblyName == assembly.Name.Name))
                     {
-                        code.AppendFormat("int main() {{ {0}(); return 0; }}\n", SourceCodeSearcher.FunctionNameFor(assembly.Name.Name + "::" + entryPoint.FullName));
+                        code.AppendFormat("int main() {{ {0}(); return 0; }}\n", FunctionNameFor(assembly, entryPoint));
                         hasMain = true;
                     }
-                    file.WriteAllText(code.ToString());
                     written.Add(file);
+                    codes.Add(code);
                 }
             }
+            // The program links without an entry point too: its main then only returns.
+            if (!hasMain && codes.Count > 0)
+                codes[0].Append("int main() { return 0; }\n");
+            for (var i = 0; i < written.Count; i++)
+                written[i].WriteAllText(codes[i].ToString());
             return written;
+        }
+
+        // The metadata token tells apart methods whose full names differ only by their generic parameters.
+        static string FunctionNameFor(AssemblyDefinition assembly, MethodDefinition method)
+        {
+            return SourceCodeSearcher.FunctionNameFor(assembly.Name.Name + "::" + method.FullName) + "_" + method.MetadataToken.RID;
         }
     }
 }

@@ -135,10 +135,15 @@ namespace Unity.IL2CPP.Building
             }
             var output = description.OutputFile;
             output.Parent.EnsureDirectoryExists();
-            var shared = output.ToString().EndsWith(".so") || output.ToString().EndsWith(".dll") ? new[] { "-shared" } : new string[0];
+            var shared = IsSharedLibrary(output) ? new[] { "-shared" } : new string[0];
             BuildShell.Execute("g++", objects.Concat(shared).Concat(new[] { "-o", output.ToString() }).Concat(description.LinkerFlags).Concat(description.AdditionalLibraries.Select(l => "-l" + l)));
             statistics = stats;
             return output;
+        }
+
+        public static bool IsSharedLibrary(NPath output)
+        {
+            return output.ToString().EndsWith(".so") || output.ToString().EndsWith(".dll");
         }
     }
 
@@ -176,8 +181,8 @@ namespace Unity.IL2CPP.Building
             foreach (var build in builds)
             {
                 var target = build.OutputFile.FileNameWithoutExtension;
-                text.AppendFormat("add_executable({0} {1})\n", target, string.Join(" ", build.SourceDirectory.Files("*.cpp").Select(f => f.FileName).OrderBy(f => f)));
-                text.AppendFormat("set_target_properties({0} PROPERTIES OUTPUT_NAME \"{1}\" RUNTIME_OUTPUT_DIRECTORY \"{2}\")\n", target, build.OutputFile.FileName, build.OutputFile.Parent);
+                text.AppendFormat(CppProgramBuilder.IsSharedLibrary(build.OutputFile) ? "add_library({0} SHARED {1})\n" : "add_executable({0} {1})\n", target, string.Join(" ", build.SourceDirectory.Files("*.cpp").Select(f => f.FileName).OrderBy(f => f)));
+                text.AppendFormat("set_target_properties({0} PROPERTIES OUTPUT_NAME \"{1}\" PREFIX \"\" SUFFIX \"\" RUNTIME_OUTPUT_DIRECTORY \"{2}\" LIBRARY_OUTPUT_DIRECTORY \"{2}\")\n", target, build.OutputFile.FileName, build.OutputFile.Parent);
                 if (build.CompilerFlags.Any())
                     text.AppendFormat("target_compile_options({0} PRIVATE {1})\n", target, string.Join(" ", build.CompilerFlags));
             }
