@@ -126,33 +126,40 @@ namespace Tests
 			Set("n3dsEnableExtraPad", false);
 			Directory.CreateDirectory("Assets/StreamingAssets");
 			File.WriteAllText("Assets/StreamingAssets/level.txt", "1");
-			var assembly = typeof(UnityEngine.Vector3).Assembly.Location;
-			Example.PostProcess(Example.Stage(assembly), BuildOptions.InstallInBuildFolder);
+			var assemblies = new[] { typeof(UnityEngine.Vector3).Assembly.Location, typeof(PlayerSettings).Assembly.Location };
+			Example.PostProcess(Example.Stage(assemblies), BuildOptions.InstallInBuildFolder);
 
 			var platform = Path.Combine(project, "build", "N3DS");
 			Assert.True(File.Exists(Path.Combine(platform, "Media", "Data", "Raw", "level.txt")));
 			Assert.True(File.Exists(Path.Combine(platform, "Media", "Data", "Resources", "unity default resources")));
 			Assert.Contains("// System.Void UnityEngine.EngineLoop::Reset()", File.ReadAllText(Path.Combine(platform, "Native", "UnityEngine.cpp")));
-			var stub = File.ReadAllText(Path.Combine(platform, "Native", "DeviceEntryStub.cpp"));
-			Assert.Contains("GyroscopeReader.h", stub);
-			Assert.Contains("\treturn new N3DS::GyroscopeReaderInternal(pAccReader);", stub);
-			Assert.Contains(" return NULL;", stub);
+			Assert.Contains("// System.Void UnityEditor.EditorApplication::OpenProject(System.String)", File.ReadAllText(Path.Combine(platform, "Native", "UnityEditor.cpp")));
+			var stub = Path.Combine(platform, "Native", "DeviceEntryStub.cpp");
+			Assert.Contains("GyroscopeReader.h", File.ReadAllText(stub));
+			Assert.Contains("\treturn new N3DS::GyroscopeReaderInternal(pAccReader);", File.ReadAllText(stub));
+			Assert.Contains(" return NULL;", File.ReadAllText(stub));
 			Assert.True(File.Exists(Path.Combine(project, "il2cppAssembly", "UnityEngine.md5")));
+			Assert.True(File.Exists(Path.Combine(project, "il2cppAssembly", "UnityEditor.md5")));
 			Assert.True(File.Exists(Path.Combine(project, "il2cppAssembly", "ProjectSettings__ProjectSettings.bin.md5")));
 
-			// The same assemblies again: the caches hold, so the native code comes back from il2cppNative.
+			// The same assemblies and settings again: the caches hold, so the native code comes back from il2cppNative.
 			File.WriteAllText(Path.Combine(project, "il2cppNative", "cached.cpp"), "");
-			Example.PostProcess(Example.Stage(assembly), BuildOptions.InstallInBuildFolder);
+			Example.PostProcess(Example.Stage(assemblies), BuildOptions.InstallInBuildFolder);
 			Assert.True(File.Exists(Path.Combine(platform, "Native", "cached.cpp")));
 
-			Set("n3dsEnableGyroscope", false);
+			// A changed setting is a cache miss: IL2CPP runs again with the new stub.
+			editor.FindPropertyAssert("n3dsEnableGyroscope").boolValue = false;
+			Example.PostProcess(Example.Stage(assemblies), BuildOptions.InstallInBuildFolder);
+			Assert.False(File.Exists(Path.Combine(platform, "Native", "cached.cpp")));
+			Assert.DoesNotContain("GyroscopeReaderInternal", File.ReadAllText(stub));
+
 			var log = new StringWriter();
 			var previous = Console.Out;
 			Console.SetOut(log);
 			Environment.SetEnvironmentVariable("ARMCC5BIN", Path.Combine(project, "armcc"));
 			try
 			{
-				Example.PostProcess(Example.Stage(assembly), BuildOptions.None);
+				Example.PostProcess(Example.Stage(assemblies), BuildOptions.None);
 			}
 			finally
 			{

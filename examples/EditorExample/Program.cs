@@ -11,13 +11,15 @@ namespace EditorExample
 	// EditorExample settings|build|spans [project folder]
 	static class Program
 	{
-		// Makes an empty project and makes it the current directory, as the editor keeps it.
+		// Makes an empty project where there is none and opens it: it becomes the current directory, as the editor keeps it.
 		public static string OpenProject(string folder)
 		{
 			Directory.CreateDirectory(Path.Combine(folder, "Assets"));
 			Directory.CreateDirectory(Path.Combine(folder, "ProjectSettings"));
-			File.WriteAllText(Path.Combine(folder, "ProjectSettings", "ProjectSettings.asset"), "productName: Example\n");
-			Directory.SetCurrentDirectory(folder);
+			var settings = Path.Combine(folder, "ProjectSettings", "ProjectSettings.asset");
+			if (!File.Exists(settings))
+				File.WriteAllText(settings, "productName: Example\n");
+			EditorApplication.OpenProject(folder);
 			return Directory.GetCurrentDirectory();
 		}
 
@@ -76,6 +78,7 @@ namespace EditorExample
 					editor.FindPropertyAssert("n3dsRegion").intValue = (int)PlayerSettings.N3DS.Region.EU_AUS;
 					editor.FindPropertyAssert("n3dsBuildCategory").intValue = (int)PlayerSettings.N3DS.BuildCategory.Demo;
 					editor.FindPropertyAssert("n3dsStreetPassId").stringValue = "1A2B";
+					editor.FindPropertyAssert("n3dsEnableGyroscope").boolValue = true;
 					Print("Publish, Europe demo", Draw(() => settings.PublishSectionGUI(0, 0, 0)));
 					Print("Configuration, StreetPass on", Draw(settings.ConfigurationSectionGUI));
 					Console.WriteLine("StreetPass folder made: " + Directory.Exists(PostProcessN3DS.StreetPassDirName));

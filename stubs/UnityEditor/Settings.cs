@@ -1,8 +1,10 @@
 // Stand-in for the editor's player settings, serialized properties and immediate-mode GUI (a host that is not rebuilt):
-// the settings live in one store that both the settings screen and PlayerSettings read; the GUI draws nothing and
-// writes each field it would draw (label and value) to EditorGUILayout.drawn.
+// the settings live in one store that both the settings screen and PlayerSettings read, kept in the open project's
+// ProjectSettings/ProjectSettings.asset; the GUI draws nothing and writes each field it would draw (label and value)
+// to EditorGUILayout.drawn.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -38,6 +40,36 @@ namespace UnityEditor
 	{
 		// The stored player settings, by serialized name, with their defaults.
 		internal static readonly Dictionary<string, object> store = Defaults();
+
+		// The open project's settings file: a "name: value" line for each int, bool and string setting.
+		static string settingsFile;
+
+		// Reads the settings file over the defaults.
+		internal static void Load(string file)
+		{
+			settingsFile = file;
+			store.Clear();
+			foreach (var pair in Defaults())
+				store[pair.Key] = pair.Value;
+			foreach (var line in File.Exists(file) ? File.ReadAllLines(file) : new string[0])
+			{
+				var colon = line.IndexOf(": ");
+				if (colon < 0)
+					continue;
+				var name = line.Substring(0, colon);
+				var text = line.Substring(colon + 2);
+				store.TryGetValue(name, out var value);
+				store[name] = value is int ? int.Parse(text) : value is bool ? bool.Parse(text) : text;
+			}
+		}
+
+		// Stores a setting and writes the settings file again.
+		internal static void Set(string name, object value)
+		{
+			store[name] = value;
+			if (settingsFile != null)
+				File.WriteAllLines(settingsFile, store.Where(p => p.Value is int || p.Value is bool || p.Value is string).Select(p => p.Key + ": " + p.Value));
+		}
 
 		static Dictionary<string, object> Defaults()
 		{
@@ -143,10 +175,20 @@ namespace UnityEditor
 			this.name = name;
 		}
 
-		public object value { get { return PlayerSettings.store[name]; } set { PlayerSettings.store[name] = value; } }
+		public object value { get { return PlayerSettings.store[name]; } set { PlayerSettings.Set(name, value); } }
 		public int intValue { get { return (int)value; } set { this.value = value; } }
 		public string stringValue { get { return (string)value; } set { this.value = value; } }
 		public bool boolValue { get { return (bool)value; } set { this.value = value; } }
+	}
+
+	public static class EditorApplication
+	{
+		// The project becomes the current directory and its player settings are read.
+		public static void OpenProject(string projectPath)
+		{
+			Directory.SetCurrentDirectory(projectPath);
+			PlayerSettings.Load(Path.Combine(projectPath, "ProjectSettings", "ProjectSettings.asset"));
+		}
 	}
 
 	public class PlayerSettingsEditor
