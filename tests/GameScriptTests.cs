@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.XR;
@@ -97,6 +98,9 @@ namespace Tests
 			Assert.InRange(first, 9f, 10f);
 			Assert.InRange(second, 9f, first);
 			Assert.Equal(360 - wheel.transform.eulerAngles.y, carriage.transform.localEulerAngles.z, 2);
+			// The wheel's spin turns the right carriage, as its parent would; the next frame turns it back.
+			rightCarriage.transform.rotation = wheel.transform.rotation * rightCarriage.transform.rotation;
+			Frames(1);
 			Assert.Equal(30f, rightCarriage.transform.eulerAngles.y, 3);
 		}
 
@@ -135,12 +139,25 @@ namespace Tests
 		public void NBodyPlacesBodiesAndTheWristPanelSetsParameters()
 		{
 			var setter = NBody(out var nbody, out var computeTest);
+			// A cloud wide enough for ComputeTest's noise to vary.
+			computeTest.startSize = 10000;
 			EngineLoop.Play();
 			Frames(1);
+			// Each body and point lies inside its radius, where the noise reached the threshold, and moves with the spin of its half.
+			void Placed(Vector3 position, Vector3 velocity, float radius, float spin, float jitter, float noise)
+			{
+				Assert.InRange(position.magnitude, 0, radius * 1.00001f);
+				Assert.True(noise >= 0.2f);
+				Assert.InRange((velocity - (position.y > 0 ? Vector3.left : Vector3.right) * spin).magnitude, 0, jitter * 1.0001f);
+			}
+			var initial = nbody.simulationSettings.initialParameters;
+			foreach (var b in Field<NBodyVR.Body[]>(nbody, "bodies"))
+				Placed(b.position, b.velocity, initial.radius, initial.rotationalVelocity, initial.velocity, NBodyVR.PerlinNoise3D(b.position.x, b.position.y, b.position.z));
+			var points = Field<ComputeTest.Point[]>(computeTest, "points");
+			foreach (var p in points)
+				Placed(p.position, p.velocity, computeTest.startSize, computeTest.startVRotation, computeTest.startV, ComputeTest.PerlinNoise3D(p.position.x, p.position.y, p.position.z));
 			var body = GameObject.Find("Body(Clone)").transform;
 			var placed = body.position * (1 / nbody.renderingSettings.scale);
-			Assert.InRange(placed.magnitude, 0, 10000.1f);
-			Assert.True(NBodyVR.PerlinNoise3D(placed.x, placed.y, placed.z) >= 0.2f);
 			Assert.Equal(0.02f, nbody.cs.floats["gravConst"], 5);
 			Assert.Equal(200, nbody.cs.floats["length"]);
 			Assert.Equal(200, computeTest.cs.floats["length"]);
@@ -157,6 +174,12 @@ namespace Tests
 			Assert.True(setter.ui.activeSelf);
 			Assert.Equal(995f, nbody.cs.floats["dt"]);
 			Assert.Equal(placed * 0.0025f, body.position);
+
+			// The positions the kernel writes come back to ComputeTest's points.
+			var moved = points.Select(p => new ComputeTest.Point { position = p.position + Vector3.up }).ToArray();
+			Field<ComputeBuffer>(computeTest, "buffer").SetData(moved);
+			Frames(1);
+			Assert.Equal(moved.Select(p => p.position), Field<Transform[]>(computeTest, "transforms").Select(t => t.position));
 		}
 
 		[Fact]

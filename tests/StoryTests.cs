@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Ink.Runtime;
 using UnityEngine;
 using UnityEngine.UI;
@@ -28,11 +27,10 @@ namespace Tests
 			EngineLoop.Frame();
 		}
 
-		T Field<T>(string name) => (T)typeof(InkHandler).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ink);
 		static Text Line(string canvas) => GameObject.Find(canvas)?.GetComponentsInChildren<Text>().SingleOrDefault(t => t.name.StartsWith("Line") || t.name.StartsWith("Narrator"));
 		static string Speaker => GameObject.Find("Portrait").GetComponent<Image>().sprite?.name;
-		Button[] Choices => Field<GameObject>("canvasChar").GetComponentsInChildren<Button>().Concat(Field<GameObject>("canvasNoChar").GetComponentsInChildren<Button>()).ToArray();
-		VariablesState Variables => Field<Story>("story").variablesState;
+		Button[] Choices => Field<GameObject>(ink, "canvasChar").GetComponentsInChildren<Button>().Concat(Field<GameObject>(ink, "canvasNoChar").GetComponentsInChildren<Button>()).ToArray();
+		VariablesState Variables => Field<Story>(ink, "story").variablesState;
 
 		[Fact]
 		public void LinesAreSpokenByTheCharacterTheTagPicks()
@@ -68,7 +66,8 @@ namespace Tests
 			Assert.Equal(" Following the leader.", Line("CanvasChar").text);
 			Assert.Equal(1, Variables["lastChoiceId"]);
 			Click();
-			Assert.NotEqual("Ben", Speaker);
+			Assert.Equal("Cy", Speaker);
+			Assert.Equal(" 1 dead.", Line("CanvasChar").text);
 		}
 
 		[Fact]
@@ -129,6 +128,17 @@ namespace Tests
 			Assert.Equal(2, GameManager.StateOf("all", 0));
 			Assert.Equal(0, GameManager.StateOf("all", 3));
 			Assert.Equal(0, GameManager.ConvertListId("all", "active", 0));
+		}
+
+		[Fact]
+		public void DeathOverSeventyIsAChance()
+		{
+			foreach (var character in manager.characters)
+				character.age = 61;
+			Random.InitState(1);
+			var died = (int)GameManager.LifeCycle();
+			Assert.InRange(died, 1, 3);
+			Assert.Equal(died, manager.characters.Count(c => c.dead && c.age == 71));
 		}
 
 		[Fact]

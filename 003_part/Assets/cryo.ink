@@ -19,7 +19,7 @@ The ship hums in the dark.
 
 === crew ===
 ~ kill("active", -1)
-{count("dead")} dead. # music: alarm
+<Watch> {count("dead")} dead. # music: alarm
 {aliveCount} alive, {awakeCount} awake. # sfx: hiss
 * <Cryo> Time to sleep.
     -> years

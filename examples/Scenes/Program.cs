@@ -90,6 +90,9 @@ namespace Scenes
 					wheel.gameObject.SendMessage("OnControllerColliderHit", new ControllerColliderHit { gameObject = wheel.gameObject });
 					for (var i = 0; i < 3; i++)
 					{
+						// The wheel's spin turns the right carriage, as its parent would.
+						rightCarriage.transform.rotation = wheel.transform.rotation * rightCarriage.transform.rotation;
+						Console.Write("right carriage turned to y " + rightCarriage.transform.eulerAngles.y + "; ");
 						EngineLoop.Frame();
 						Console.WriteLine("wheel y " + wheel.transform.eulerAngles.y + ", carriage z " + carriage.transform.localEulerAngles.z + ", right carriage y " + rightCarriage.transform.eulerAngles.y);
 					}
@@ -116,7 +119,8 @@ namespace Scenes
 					var setter = NBody(out var nbody, out var computeTest);
 					EngineLoop.Play();
 					Frames(1);
-					Console.WriteLine("placed " + GameObject.Find("Body(Clone)") + ", panel shown " + setter.ui.activeSelf);
+					var first = Field<NBodyVR.Body[]>(nbody, "bodies")[0];
+					Console.WriteLine("placed " + GameObject.Find("Body(Clone)") + " at " + first.position + ", velocity " + first.velocity + ", panel shown " + setter.ui.activeSelf);
 					setter.SetParameter("gravityConstant+");
 					setter.SetParameter("deltaT-");
 					setter.transform.eulerAngles = new Vector3(0, 0, 180);
@@ -154,7 +158,7 @@ namespace Scenes
 						Console.WriteLine("shown: " + Shown());
 					}
 					FirstChoice().onClick.Invoke();
-					Console.WriteLine("chose: " + Shown());
+					Console.WriteLine("chose: " + Shown() + "; lastChoiceId " + Field<Ink.Runtime.Story>(ink, "story").variablesState["lastChoiceId"]);
 					Click();
 					Click(60);
 					Console.WriteLine("shown: " + Shown() + "; music " + music.GetComponent<AudioSource>().clip.name);
@@ -165,7 +169,7 @@ namespace Scenes
 					manager.cryoPods[0].gameObject.SendMessage("OnMouseDown");
 					Console.WriteLine("pod 0: " + manager.cryoPods[0].sprite.name + ", " + manager.cryoPods[0].GetComponent<CryoButton>().podText.text.Replace("\n", " "));
 					manager.CryoEnd();
-					Console.WriteLine("after cryo: " + Shown() + "; frozen " + GameManager.frozenCharacters.Count + ", active " + GameManager.activeCharacters.Count);
+					Console.WriteLine("after cryo: " + Shown() + "; frozen " + GameManager.frozenCharacters.Count + ", active " + GameManager.activeCharacters.Count + "; background " + GameObject.Find("Background").GetComponent<Image>().color);
 					Frames(60);
 					Console.WriteLine("music playing " + music.GetComponent<AudioSource>().isPlaying);
 					Input.PressKey(KeyCode.Space);

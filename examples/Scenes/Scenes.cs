@@ -27,6 +27,12 @@ namespace Scenes
 			target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 		}
 
+		// Reads a private field, as the engine's inspector does.
+		public static T Field<T>(object target, string field)
+		{
+			return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+		}
+
 		public static RouletteController Roulette() => Add<RouletteController>("Roulette");
 
 		public static player_script Player()
