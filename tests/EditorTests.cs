@@ -153,13 +153,19 @@ namespace Tests
 			Assert.False(File.Exists(Path.Combine(platform, "Native", "cached.cpp")));
 			Assert.DoesNotContain("GyroscopeReaderInternal", File.ReadAllText(stub));
 
+			// A new assembly that IL2CPP fails on: the build fails, and so does the same build again, not taken from the cache.
+			File.WriteAllText(Path.Combine(project, "Broken.dll"), "not an assembly");
+			var broken = assemblies.Append(Path.Combine(project, "Broken.dll")).ToArray();
+			Assert.ThrowsAny<Exception>(() => Example.PostProcess(Example.Stage(broken), BuildOptions.InstallInBuildFolder));
+			Assert.ThrowsAny<Exception>(() => Example.PostProcess(Example.Stage(broken), BuildOptions.InstallInBuildFolder));
+
 			var log = new StringWriter();
 			var previous = Console.Out;
 			Console.SetOut(log);
 			Environment.SetEnvironmentVariable("ARMCC5BIN", Path.Combine(project, "armcc"));
 			try
 			{
-				Example.PostProcess(Example.Stage(assemblies), BuildOptions.None);
+				Assert.ThrowsAny<Exception>(() => Example.PostProcess(Example.Stage(assemblies), BuildOptions.None));
 			}
 			finally
 			{

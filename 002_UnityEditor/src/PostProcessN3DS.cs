@@ -69,8 +69,11 @@ namespace UnityEditor
                 // IL2CPP runs only when some cache check failed. The stub is copied into the
                 // IL2CPP output through the callback, so it is compiled together with the
                 // generated code.
+                // On a miss the old il2cppManaged copy goes first: the new hashes are already
+                // stored, so a build that fails before the copy is made again is not cached.
                 if (!il2cppManagedExists)
                 {
+                    FileUtil.DeleteFileOrDirectory(il2cppManaged);
                     var platformProvider = new N3DS.Il2CppPlatformProvider(target, config);
                     UnityEditorInternal.IL2CPPUtils.RunIl2Cpp(stagingArea, platformProvider, (p) => stub.Copy(p), usedClassRegistry, researchMode);
                 }
@@ -177,7 +180,7 @@ namespace UnityEditor
                         psi.FileName = ctrload;
                         // ctrload runs from the folder that holds the CCI, so only the file name
                         // is passed.
-                        psi.Arguments = "-n " + cciFilename;
+                        psi.Arguments = "-n \"" + cciFilename + "\"";
                         psi.WorkingDirectory = currentDirectory;
 
                         Run(psi, new Progress("N3DS build", "Launching application...", progress.Advance()).Show, "Unable to start 3DS title");
@@ -186,9 +189,10 @@ namespace UnityEditor
             }
             catch (System.Exception ex)
             {
-                // Every failure, including a cancel from the progress bar, is logged here and not
-                // rethrown. The build caller therefore sees no exception.
+                // Every failure, including a cancel from the progress bar, is logged here and
+                // rethrown, so the build caller sees the build fail.
                 UnityEngine.Debug.LogError(string.Format("{0}\n{1}", ex.Message, ex.StackTrace));
+                throw;
             }
         }
 
@@ -198,9 +202,9 @@ namespace UnityEditor
         {
             var ildasm = Path.Combine(playerPackage, @"Tools/ildasm.exe");
             m_MD5AllPassed = true;
-            // The files are checked in parallel, and every worker ANDs into m_MD5AllPassed, so the
-            // flag must be reset to true before the loop starts. One changed assembly makes the
-            // whole result false.
+            // The files are checked in parallel, and a worker whose check fails sets m_MD5AllPassed
+            // to false (it never sets it back), so the flag must be reset to true before the loop
+            // starts. One changed assembly makes the whole result false.
             NativeCompiler.ParallelFor(Directory.GetFiles(assemblyPath, "*.dll"), (file) => CheckAssemblyCache(ildasm, file, cachePath));
             return m_MD5AllPassed;
         }
@@ -222,7 +226,8 @@ namespace UnityEditor
             // The name of the hash file is the assembly file name with an .md5 extension, for
             // example Foo.dll gives Foo.md5 in cachePath. Two assemblies that differ only in
             // extension would share one hash file.
-            m_MD5AllPassed &= CheckMD5(codeTextBuilder.ToString(), md5Path);
+            if (!CheckMD5(codeTextBuilder.ToString(), md5Path))
+                m_MD5AllPassed = false;
         }
 
         private bool CheckBinaryCache(string bin, string cachePath)
@@ -280,9 +285,8 @@ namespace UnityEditor
         private bool CheckMD5(string contents, string md5file)
         {
             var md5 = CalculateMD5Hash(contents);
-            // The new hash is written whether or not it matched. A build that fails after this
-            // point still leaves the new hashes in place, so the next build treats the changed
-            // inputs as cached.
+            // The new hash is written whether or not it matched. PostProcess deletes the
+            // il2cppManaged copy on a miss, so a build that fails after this point is not cached.
             var isSameAsStored = File.Exists(md5file) && File.ReadAllText(md5file) == md5;
             File.WriteAllText(md5file, md5);
             return isSameAsStored;

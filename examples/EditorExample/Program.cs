@@ -93,7 +93,15 @@ namespace EditorExample
 					foreach (var file in Directory.GetFiles(Path.Combine(project, "build", "N3DS"), "*", SearchOption.AllDirectories))
 						Console.WriteLine("built " + Path.GetRelativePath(project, file));
 					stagingArea = Stage(typeof(UnityEngine.Vector3).Assembly.Location);
-					PostProcess(stagingArea, BuildOptions.Development);
+					try
+					{
+						PostProcess(stagingArea, BuildOptions.Development);
+					}
+					catch (Exception e)
+					{
+						Console.WriteLine("build failed: " + e.Message);
+						return 1;
+					}
 					break;
 				case "spans":
 					var store = new ScriptableSingletonSpanIdStore();
