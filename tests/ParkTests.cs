@@ -83,6 +83,7 @@ namespace Tests
 				}
 			}
 			Assert.Equal(display.texts[7][0], display.gText.text);
+			Assert.Equal(0, player.m_WalkSpeed);
 			Assert.True(display.centralTriggerDay1.activeSelf);
 			Assert.All(markers.Skip(3), m => Assert.False(m.gameObject.activeSelf));
 			ReadAll();
@@ -98,6 +99,7 @@ namespace Tests
 			Assert.Equal(new Vector3(1, 2, 3), player.transform.position);
 			Assert.All(markers.Skip(3), m => Assert.True(m.gameObject.activeSelf));
 			Assert.Equal(display.texts[9][0], display.gText.text);
+			Assert.Equal(0, player.m_WalkSpeed);
 			ReadAll();
 
 			var quit = false;

@@ -37,7 +37,7 @@ namespace Tests
 		{
 			Assert.Equal("The ship hums in the dark.", Line("CanvasNoChar").text);
 			Assert.Null(GameObject.Find("CanvasChar"));
-			var expected = new[] { "Ada", "Ben", "Dee", "Doctor", "Ada", "Ada" };
+			var expected = new[] { "Ada", "Ben", "Cy", "Doctor", "Ada", "Ada" };
 			foreach (var speaker in expected)
 			{
 				Click();
@@ -68,6 +68,28 @@ namespace Tests
 			Click();
 			Assert.Equal("Cy", Speaker);
 			Assert.Equal(" 1 dead.", Line("CanvasChar").text);
+		}
+
+		[Fact]
+		public void AnUntaggedChoiceBesideVoicedOnesGetsNoButton()
+		{
+			EngineLoop.Reset();
+			var mixed = Story(out _, out _);
+			Serialize(mixed, "inkJSONAsset", new TextAsset("-> start\n=== start ===\nPick one.\n* Wait.\n    -> END\n* <Leader> We go on.\n    -> END\n"));
+			EngineLoop.Play();
+			var choice = Field<GameObject>(mixed, "canvasNoChar").GetComponentsInChildren<Button>().Single();
+			Assert.Equal(" We go on. - BEN -", string.Join(" ", choice.GetComponentsInChildren<Text>().Select(t => t.text)));
+		}
+
+		[Fact]
+		public void AReloadedSceneStartsTheCrewAfresh()
+		{
+			GameManager.Kill("active", 0);
+			Story(out var reloaded, out _);
+			EngineLoop.Play();
+			Assert.Equal(reloaded.characters, GameManager.activeCharacters);
+			Assert.Empty(GameManager.deadCharacters);
+			Assert.Equal(4, GameManager.ListCount("alive"));
 		}
 
 		[Fact]
@@ -118,6 +140,7 @@ namespace Tests
 			Assert.Equal("Ben, 65, they/their, traitor True, traitor at 1, state 2, active at 1, 4 in all.", Line("CanvasNoChar").text);
 			Click();
 			Assert.Equal("Ben is gone, state 0.", Line("CanvasNoChar").text);
+			Assert.Equal(3, GameManager.ListCount("alive"));
 
 			GameManager.Kill("active", -1);
 			Assert.True(manager.characters[3].dead);

@@ -109,9 +109,9 @@ public class ComputeTest : MonoBehaviour
             cs.SetFloat("scale", scale);
             changed = false;
         }
-        // Integer division drops the remainder, so 30000 points give 300 groups. If numPoints is
-        // below 100, zero groups are dispatched.
-        cs.Dispatch(0, points.Length/100, 1, 1);
+        // Rounded up, so 30000 points give 300 groups and a remainder below 100 points gets a
+        // group of its own.
+        cs.Dispatch(0, (points.Length + 99)/100, 1, 1);
         buffer.GetData(points);
         
         for (int i = 0; i < numPoints; i++)
@@ -126,7 +126,7 @@ public class ComputeTest : MonoBehaviour
         changed = true;
     }
 
-    void OnDisable()
+    void OnDestroy()
     {
         buffer.Dispose();
     }

@@ -27,7 +27,7 @@ public class GameManager : MonoBehaviour
     
     /// <summary>
     /// These lists are static and survive scene reloads, while allCharacters lives on the instance;
-    /// Awake appends to them without clearing.
+    /// Awake clears them before it fills them.
     /// </summary>
     public static List<Character> activeCharacters = new List<Character>();
     public static List<Character> frozenCharacters = new List<Character>();
@@ -38,8 +38,8 @@ public class GameManager : MonoBehaviour
 
 
     /// <summary>
-    /// Built fresh on every read, so the list stored under "alive" in Awake is a snapshot and does
-    /// not track later deaths.
+    /// Built fresh on every read; the list stored under "alive" in Awake is a snapshot, which Kill
+    /// keeps up to date.
     /// </summary>
     public static List<Character> AliveCharacters
     {
@@ -75,9 +75,12 @@ public class GameManager : MonoBehaviour
 
   void Awake() {
     instance = this;
+    foreach (List<Character> list in new[] { activeCharacters, frozenCharacters, deadCharacters, unpluggedCharacters, newlyDeadCharacters, killedCharacters })
+        list.Clear();
     activeCharacters.AddRange(characters);
     // Only team characters get pods and list entries; npcs are reached by name from the story.
     allCharacters.AddRange(characters);
+    listAccessor.Clear();
     listAccessor.Add("dead", deadCharacters);
     listAccessor.Add("active", activeCharacters);
     listAccessor.Add("frozen", frozenCharacters);
@@ -124,13 +127,13 @@ public class GameManager : MonoBehaviour
     lastTalkingCharacter = null;
 
     // Fixed CharId picks go first so skill matching cannot take those characters; charId must have
-    // an entry for every request.
+    // an entry for every request, an index into activeCharacters.
     for (int i = 0; i < skillRequest.Count; i++)
     {
-        if (skillRequest[i] == Skill.CharId && toLook.Count>charId[i])
+        if (skillRequest[i] == Skill.CharId && activeCharacters.Count>charId[i])
         {
-            charactersFound[i] = toLook[charId[i]];
-            toLook.RemoveAt(charId[i]);
+            charactersFound[i] = activeCharacters[charId[i]];
+            toLook.Remove(charactersFound[i]);
         }
     }
 
@@ -339,6 +342,7 @@ public class GameManager : MonoBehaviour
         if (!c.dead)
         {
             c.dead = true;
+            listAccessor["alive"].Remove(c);
             if (activeCharacters.Contains(c))
             {
                 activeCharacters.Remove(c);

@@ -135,7 +135,7 @@ public class InkHandler : MonoBehaviour
           }
           else if (tag.Contains("stop"))
           {
-              StopMusic(float.Parse(ExtractTag(tag)));
+              StopMusic(float.Parse(ExtractTag(tag), System.Globalization.CultureInfo.InvariantCulture));
           }
         }
       }
@@ -221,6 +221,7 @@ public class InkHandler : MonoBehaviour
       //find best characters :
       List<Skill> requiredSkills = new List<Skill>();
       List<int> charIds = new List<int>();
+      List<Choice> voiced = new List<Choice>();
 
         bool noRepeat = false;
         foreach (Choice choice in story.currentChoices)
@@ -248,6 +249,7 @@ public class InkHandler : MonoBehaviour
                 // Non-CharId tags fail parsing and leave 0, which BestCharacters ignores for them.
                 int.TryParse (c.ToLower().Replace("charid", string.Empty), out id);
                 charIds.Add(id);
+                voiced.Add(choice);
             }
             
         }
@@ -256,10 +258,10 @@ public class InkHandler : MonoBehaviour
         {
             allChar = GameManager.BestCharacters(requiredSkills, noRepeat,charIds);
             
-            for (int i = 0; i < story.currentChoices.Count; i++)
+            for (int i = 0; i < allChar.Length; i++)
                 {
                 // Choices with a "Cryo" or empty tag add no request, so allChar can be shorter
-                // than the choices and indexing it fails.
+                // than the choices; voiced holds the choice of each request.
                 if(allChar.Length < story.currentChoices.Count)
                 {
                     Debug.LogError("investig");
@@ -268,7 +270,7 @@ public class InkHandler : MonoBehaviour
                     if (allChar[i] != null)
                     {
                         
-                        Choice choice = story.currentChoices[i];
+                        Choice choice = voiced[i];
                         Character character = allChar[i];
                         Button choiceButton = CreateChoiceView(choice.text.Trim().Substring(choice.text.IndexOf('>') + 1), character);
                         choiceButton.onClick.AddListener(delegate {
@@ -411,8 +413,8 @@ public class InkHandler : MonoBehaviour
       {
           return;
       }
-    background.sprite = null;
     Resources.UnloadAsset(background.sprite);
+    background.sprite = null;
           Debug.Log(filename);
 
     background.sprite = Resources.Load<Sprite>(filename);

@@ -16,8 +16,8 @@ public class MusicManager : MonoBehaviour {
     public AnimationCurve fadeCurve;
 
     /// <summary>
-    /// Keyed by clip name, which is also the tag value; duplicate names make Start throw, and
-    /// unknown names make the play calls throw.
+    /// Keyed by clip name, which is also the tag value; of duplicate names the last clip is kept,
+    /// and unknown names make the play calls throw.
     /// </summary>
     static Dictionary<string, AudioClip> finder = new Dictionary<string, AudioClip>();
 
@@ -29,7 +29,7 @@ public class MusicManager : MonoBehaviour {
 
         foreach (var musicClip in allMusics)
         {
-            finder.Add(musicClip.name, musicClip);
+            finder[musicClip.name] = musicClip;
         }
 
 	}

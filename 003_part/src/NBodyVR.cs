@@ -63,10 +63,9 @@ public class NBodyVR : MonoBehaviour {
             cs.SetFloat("gravConst", simulationSettings.gravityConstant);
             changed = false;
         }
-        // Dispatches length/100 groups, so this only matches the kernel if its thread group is 100
-        // wide; any remainder below 100 bodies gets no group, and under 100 bodies nothing is
-        // dispatched.
-        cs.Dispatch(0, bodies.Length / 100, 1, 1);
+        // Dispatches length/100 groups, rounded up, so this only matches the kernel if its thread
+        // group is 100 wide; the last group also covers a remainder below 100 bodies.
+        cs.Dispatch(0, (bodies.Length + 99) / 100, 1, 1);
         // GetData blocks until the dispatch finishes and copies every body back each frame, so the
         // frame cost grows with the particle count.
         buffer.GetData(bodies);
@@ -81,7 +80,7 @@ public class NBodyVR : MonoBehaviour {
     private void OnValidate() {
         changed = true;
     }
-    private void OnDisable() {
+    private void OnDestroy() {
         buffer.Dispose();
     }
 

@@ -84,7 +84,8 @@ public class TextDisplay : MonoBehaviour {
 				centralTriggerDay1.SetActive(true);
 				gText.text="";
 				yield return new WaitForSeconds(0.05f);
-				// Restarting text stops this routine, so nothing below runs for this call.
+				// Restarting text stops this routine at its next yield, so it ends here and leaves
+				// the text and the frozen player to the new one.
 				DisplayText(7);
 			}else{
 				centralTriggerDay2.SetActive(true);
@@ -92,6 +93,7 @@ public class TextDisplay : MonoBehaviour {
 				yield return new WaitForSeconds(0.05f);
 				DisplayText(11);
 			}
+			yield break;
 		}
 
 		// Clear out text
@@ -118,6 +120,7 @@ public class TextDisplay : MonoBehaviour {
 			yield return new WaitForSeconds(1.8f);
 			// Replaces this routine, so movement is restored by the next one.
 			DisplayText(9);
+			yield break;
 		}
 
 		// Quit

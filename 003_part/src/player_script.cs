@@ -106,7 +106,7 @@ public class player_script : MonoBehaviour
                 
             if (scaleCoef < 1.5f)
             {
-                scaleCoef += scaleDelta;
+                scaleCoef = Mathf.Clamp(scaleCoef + scaleDelta, minScaleCoef, 1.5f);
             }else
             {
                 jump = 3;
