@@ -74,6 +74,8 @@ namespace AssemblyUpdater.Steps
             }
 
             var resolvedTargetType = ResolvedTargetType(replacement, methodReference);
+            if (resolvedTargetType == null)
+                return;
 
             var resolvedTarget = ResolveReplacement(replacement, resolvedTargetType, methodReference);
             if (resolvedTarget == null)
@@ -109,6 +111,8 @@ namespace AssemblyUpdater.Steps
             var updatedName = replacement.Target.MemberName;
 
             var resolvedTargetType = ResolvedTargetType(replacement, fieldReference);
+            if (resolvedTargetType == null)
+                return;
 
             // The declaring type is imported into the main module so the new operand is valid in
             // the assembly being written. The field type is kept unchanged.
@@ -338,6 +342,9 @@ namespace AssemblyUpdater.Steps
             var declaringTypeSpec = replacement.IsSimpleNameReplacement() ? replacement.UpdatedSourceTypeReference(updateContext.Configuration) : replacement.Target.DeclaringType;
             var targetTypeReference = declaringTypeSpec.AsTypeReference(originalMember.Module, resolutionScope);
             var targetType = ResolveTypeDefinition(targetTypeReference);
+            // An unresolved target has already cancelled the update; null tells the caller to stop.
+            if (targetType == null)
+                return null;
             // When the original member was declared on a generic instance such as Owner<int>, the
             // resolved target is given the same type arguments, giving Target<int>.
             if (originalMember.DeclaringType.IsGenericInstance)

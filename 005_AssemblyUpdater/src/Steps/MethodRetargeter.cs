@@ -36,7 +36,7 @@ namespace AssemblyUpdater.Steps
                 MethodDefinition replacementResolved = replacement.Resolve();
                 // Only instance calls that are being redirected to a static method are rewritten;
                 // any other pairing leaves the instruction untouched.
-                if (!methodReference.HasThis || replacementResolved.IsStatic) return;
+                if (!methodReference.HasThis || !replacementResolved.IsStatic) return;
                 ILProcessor il = methodBody.GetILProcessor();
 
                 // Arguments come off the stack last first, so args[0] holds the final parameter
@@ -55,6 +55,8 @@ namespace AssemblyUpdater.Steps
                 // The replacement can live in another module, so it is imported before it becomes
                 // the call operand.
                 inst.Operand = updateContext.Assembly.MainModule.ImportReference(replacement);
+                // An instance call is usually a callvirt, which cannot call a static method.
+                inst.OpCode = OpCodes.Call;
                 updateContext.Listener.Log(LogLevel.Info, "Member reference to '{0}' replaced with '{1}' in method '{2}'.", 
                         methodReference.FullName, replacementResolved.FullName, methodBody.Method.FullName);
             });

@@ -43,7 +43,7 @@ namespace AssemblyUpdater.Steps
                     // handlers after it still run.
                     if (HandleReferenceInInstruction(typeReference, fixedTypeReference, context)) return;
                     if (HandleReferenceInGenericParameterConstraint(typeReference, fixedTypeReference, context)) return;
-                    if (HandleReferenceInTypeDefinition(fixedTypeReference, context)) return;
+                    if (HandleReferenceInTypeDefinition(typeReference, fixedTypeReference, context)) return;
                     if (HandleReferenceInMethodReturnType(typeReference, fixedTypeReference, context)) return;
                     if (HandleReferenceInMethodReference(typeReference, fixedTypeReference, context)) return;
                     if (HandleReferenceInParameter(typeReference, fixedTypeReference, context)) return;
@@ -130,14 +130,24 @@ namespace AssemblyUpdater.Steps
             return true;
         }
 
-        private bool HandleReferenceInTypeDefinition(TypeReference updatedTypeReference, Context context)
+        private bool HandleReferenceInTypeDefinition(TypeReference originalTypeReference, TypeReference updatedTypeReference, Context context)
         {
             TypeDefinition typeDefinition = context.Data as TypeDefinition;
             if (typeDefinition == null) return false;
 
-            updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' in '{2}' (base type).",
-                typeDefinition.BaseType.FullName, updatedTypeReference.FullName, typeDefinition.FullName);
-            typeDefinition.BaseType = updatedTypeReference;
+            // The site may also be an interface or an attribute of the type, so only the reference
+            // that is the base type replaces it.
+            if (typeDefinition.BaseType != null && typeDefinition.BaseType.MetadataToken == originalTypeReference.MetadataToken)
+            {
+                updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' in '{2}' (base type).",
+                    typeDefinition.BaseType.FullName, updatedTypeReference.FullName, typeDefinition.FullName);
+                typeDefinition.BaseType = updatedTypeReference;
+            }
+            foreach (InterfaceImplementation implementation in typeDefinition.Interfaces)
+            {
+                if (implementation.InterfaceType.MetadataToken == originalTypeReference.MetadataToken)
+                    implementation.InterfaceType = updatedTypeReference;
+            }
             return true;
         }
 
@@ -314,9 +324,8 @@ namespace AssemblyUpdater.Steps
             if (config == null) return null;
 
             TypeReference fixedTypeReference = UpdatedTypeReferenceFor(reference, config);
-            // The argument's declared type is set to TypedReference, not the original argument
-            // type.
-            CustomAttributeArgument newArgument = new CustomAttributeArgument(updateContext.Assembly.MainModule.TypeSystem.TypedReference, fixedTypeReference);
+            // The argument keeps its declared type (System.Type); only the type it names changes.
+            CustomAttributeArgument newArgument = new CustomAttributeArgument(argument.Type, fixedTypeReference);
             updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' in custom attribute '{2}' applied to '{3}'.", 
                 reference.FullName, fixedTypeReference.FullName, customAttribute.AttributeType.FullName, appliedTo);
             return newArgument;

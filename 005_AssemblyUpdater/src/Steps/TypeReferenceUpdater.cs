@@ -104,6 +104,10 @@ namespace AssemblyUpdater.Steps
 
                 ReportUpdateApplied(config.ForceUpdateRound);
             }
+
+            // Arguments that are generic instances themselves are visited below, so their
+            // arguments are matched too.
+            base.Visit(genericInstanceType, context);
         }
 
         protected override void Visit(MethodDefinition methodDefinition, VisitorContext context)
