@@ -64,6 +64,20 @@ namespace Tests
 			var unknown = Run("convert", "RGB8", "a", "1", "1", "b");
 			Assert.Equal(2, unknown.code);
 			Assert.Contains("Usage:", unknown.output);
+			var four = Run("compress", "RGB8", "a", "1");
+			Assert.Equal(1, four.code);
+			Assert.StartsWith("Usage:", four.output);
+		}
+
+		[Fact]
+		public void ALibraryFailureExitsWithoutOutput()
+		{
+			string raw = Path.Combine(dir, "in.rgba"), etc = Path.Combine(dir, "out.etc");
+			File.WriteAllBytes(raw, new byte[16]);
+			var compress = Run("compress", "RGB8", raw, "0", "4", etc);
+			Assert.Equal(3, compress.code);
+			Assert.Contains("failure", compress.output);
+			Assert.False(File.Exists(etc));
 		}
 	}
 }

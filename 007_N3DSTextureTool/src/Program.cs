@@ -135,14 +135,14 @@ namespace N3DSTextureTool
             // Argh. In place byte swapping sucks. http://stackoverflow.com/questions/15469747/bitmapdata-swapping-rgb-bgr-alters-scan-zero-address
             for (int i = 0; i < size; ++i) {
                 // Each step of i advances 4 bytes, one 32-bit pixel, so size is a pixel count and
-                // not a byte count. Each value 0xAARRGGBB becomes 0xBBAARRGG: shifting right by 8
-                // gives 0x00AARRGG, and the low byte moved to the top gives 0xBB000000.
+                // not a byte count. Each value 0xAARRGGBB becomes 0xRRGGBBAA: shifting left by 8
+                // gives 0xRRGGBB00, and the top byte moved to the bottom gives 0x000000AA.
                 uint* imgData = (uint*)(((int*)rawData.ToPointer()) + i);
 
                 //A R G B
                 uint argb = *imgData;
                 //R G B A
-                uint rgba = (argb >> 8) | (argb << 24);
+                uint rgba = (argb << 8) | (argb >> 24);
                 *imgData = rgba;
             }
         }
@@ -168,7 +168,8 @@ namespace N3DSTextureTool
         static int Main(string[] args)
         {
             // Exit code 1 means a wrong argument count. Exit code 2 means an unknown operation.
-            if (args.Count() != 4 && args.Count() != 6)
+            // Exit code 3 means the library failed, and no output is written.
+            if (args.Count() != 6)
             {
                 printUsage();
                 Environment.Exit(1);
@@ -203,6 +204,11 @@ namespace N3DSTextureTool
                 // perceptual is 1.
                 ret = EtcCompression.dmpETCCompression(ref pixels, EtcCompression.formatRGBA8, width, height, levels, 0, 1, allocPtr, nativeDestinationFormat, ref outSize, ref outLevels, handler);
                 Console.WriteLine("compress function returned " + ret + (ret != 0 ? ", success":", failure"));
+                if (ret == 0)
+                {
+                    Marshal.FreeHGlobal(allocPtr);
+                    return 3;
+                }
 
                 // outSize is set by the library through the ref parameter. Only that many bytes
                 // are copied out of the larger native buffer.
@@ -230,11 +236,18 @@ namespace N3DSTextureTool
 
                 ret = EtcCompression.dmpETCDeCompression(blocksPtr, nativeSourceFormat, pixels.Length, width, height, ref outPixels, EtcCompression.formatRGBA8, 1, ref outLevels);
                 Console.WriteLine("decompress function returned " + ret + (ret != 0 ? ", success" : ", failure"));
+                if (ret == 0)
+                {
+                    Marshal.FreeHGlobal(blocksPtr);
+                    Marshal.FreeHGlobal(outPixels);
+                    return 3;
+                }
 
                 byte[] destinationBuffer = new byte[width * height * 4];
                 Marshal.Copy(outPixels, destinationBuffer, 0, width * height * 4);
                 File.WriteAllBytes(args[5], destinationBuffer);
                 Marshal.FreeHGlobal(blocksPtr);
+                Marshal.FreeHGlobal(outPixels);
 
             }
             else
