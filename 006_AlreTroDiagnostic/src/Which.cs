@@ -18,9 +18,9 @@ namespace AlreTro.Diagnostic
             {
                 return null;
             }
-            // Trimming removes the trailing newline. If the tool prints several matches, they all
-            // stay in one string.
-            return result.StdOut.Trim().ToNPath();
+            // The tool prints one match a line ("where" prints every match), so the first line is
+            // the one the search path runs.
+            return result.StdOut.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)[0].Trim().ToNPath();
         }
     }
 }
