@@ -44,9 +44,9 @@ namespace UnityEditor
                     UnityEngine.Debug.LogWarning("Development Build will use 'Release' optimization level for generated script code");
                 }
 
-                // Both branches of the conditional give 3. Each progress.Advance and Step call
-                // moves the bar along, so more steps than this estimate overrun it.
-                progress.Reset((buildFolder ? 3 : 3)); // progressbar. Getting rough estimate ...
+                // Each progress.Advance and Step call moves the bar along, so more steps than this
+                // estimate overrun it.
+                progress.Reset(3); // progressbar. Getting rough estimate ...
 
                 progress.Step("N3DS build", "Run IL2CPP");
                 // Managed must be moved out of Data before IL2CPP runs, because the assembly cache
@@ -601,13 +601,13 @@ namespace UnityEditor
                 AppendLibNames(args, faceTrackingLibNames);
             }
             // Libraries for Mobiclip streaming.
-            if (PlayerSettings.N3DS.mobiclipLibType == 0)
+            if (PlayerSettings.N3DS.mobiclipLibType == (int)PlayerSettings.N3DS.MobiclipLibType.None)
             {
                 args.Append(" \"" + LibsDir + "\\MobiclipStubs.a\"");
             }
             else
             {
-                string libExtension = PlayerSettings.N3DS.mobiclipLibType == 1 ? ".fast.a\"" : ".small.a\"";
+                string libExtension = PlayerSettings.N3DS.mobiclipLibType == (int)PlayerSettings.N3DS.MobiclipLibType.Fast ? ".fast.a\"" : ".small.a\"";
                 foreach (string libName in mobiclipLibNames)
                 {
                     args.Append(" \"" + LibsDir + "\\lib");
@@ -744,8 +744,8 @@ namespace UnityEditor
             sb.Append("AgreeEula: ");
             sb.AppendLine(PlayerSettings.N3DS.isEulaRequired ? "True" : "False");
             sb.Append("Ulcd: ");
-            // stereoViewType 3 is the only value that turns Ulcd off.
-            sb.AppendLine((PlayerSettings.N3DS.stereoViewType != 3) ? "True" : "False");
+            // Disabled is the only stereo view type that turns Ulcd off.
+            sb.AppendLine((PlayerSettings.N3DS.stereoViewType != (int)PlayerSettings.N3DS.StereoViewType.Disabled) ? "True" : "False");
             sb.Append("AutoSave: ");
             sb.AppendLine(PlayerSettings.N3DS.enableAutoSave ? "True" : "False");
             sb.Append("AutoBoot: ");
@@ -789,7 +789,7 @@ namespace UnityEditor
             // are actually used can cause crashes.
             // We encourage developers to declare titles in all languages with a simple UI translation for now,
             // so we just assume the full language complement.
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < (int)SettingsEditorExtension.Language.Max; i++)
             {
                 AppendLanguage(sb, i);
             }
@@ -1529,8 +1529,8 @@ namespace UnityEditor
             rsf.AppendLine("TitleInfo:");
             rsf.Append("  Category: ");
             rsf.AppendLine(buildCategories[PlayerSettings.N3DS.buildCategory]);
-            // Category 2 is Demo in buildCategories, and only demos write a DemoIndex.
-            if (PlayerSettings.N3DS.buildCategory == 2)
+            // Only demos write a DemoIndex.
+            if (PlayerSettings.N3DS.buildCategory == (int)PlayerSettings.N3DS.BuildCategory.Demo)
             {
                 rsf.AppendLine("  DemoIndex: " + PlayerSettings.N3DS.demoIndex);
             }

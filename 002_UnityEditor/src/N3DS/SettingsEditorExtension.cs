@@ -855,8 +855,8 @@ namespace UnityEditor.N3DS
 				}
 				else
 				{
-					string test = bannerSrc + Path.DirectorySeparatorChar + "Model";
-					if (Directory.Exists(test))
+					string modelDir = bannerSrc + Path.DirectorySeparatorChar + "Model";
+					if (Directory.Exists(modelDir))
 					{
 						bannerStatus = "Created from: " + bannerSrc;
 					}
