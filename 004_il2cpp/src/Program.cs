@@ -243,7 +243,6 @@ namespace il2cpp
                     var platform = PlatformSupport.For(buildPlatformImplementation);
                     var toolchain = platform.MakeCppToolChain(buildingOptions);
 
-                    var mapFileParser = ((IL2CPPOptions.MapFileParser == null) ? null : IL2CPPOptions.MapFileParser);
                     var buildDescription = new IL2CPPOutputBuildDescription(
                         buildingOptions.SourceDirectory,
                         cacheDirectory: buildingOptions.CacheDirectory,
@@ -263,7 +262,7 @@ namespace il2cpp
                         compilerFlags: compilerFlags,
                         linkerFlags: linkerFlags,
                         libIL2CPPCacheDirectory: buildingOptions.LibIL2CPPCacheDirectory,
-                        mapFileParser: mapFileParser,
+                        mapFileParser: IL2CPPOptions.MapFileParser,
                         debuggerBuildOptions: debuggerBuildOptions,
                         disableRuntimeLumping: buildingOptions.DisableRuntimeLumping,
                         writeBarrierValidation: CodeGenOptions.WriteBarrierValidation,

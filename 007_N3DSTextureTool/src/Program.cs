@@ -74,8 +74,8 @@ namespace N3DSTextureTool
             IntPtr version = EtcCompression.dmpETCToolVersion();
             // The returned pointer refers to an ANSI string held by the library and is only read
             // here, never freed.
-            String swiftVersion = Marshal.PtrToStringAnsi(version);
-            Console.WriteLine("Using EtcCompression tool v" + swiftVersion);
+            String toolVersion = Marshal.PtrToStringAnsi(version);
+            Console.WriteLine("Using EtcCompression tool v" + toolVersion);
 
             IntPtr availableFormats = EtcCompression.dmpETCAvailable();
             String availableEtcFormats = Marshal.PtrToStringAnsi(availableFormats);

@@ -71,8 +71,8 @@ namespace AssemblyUpdater.Extensions
 				// Except treats both lists as sets, so order and duplicates are ignored. Both
 				// directions must be empty for the stored hashes to equal the current ones. An
 				// empty stored list matches only when there are no current hashes.
-				var updatesAreNotHitByAList = !args.Except(configHashes).Any() && !configHashes.Except(args).Any();
-				if (updatesAreNotHitByAList)
+				var storedHashesMatch = !args.Except(configHashes).Any() && !configHashes.Except(args).Any();
+				if (storedHashesMatch)
 					return compat;
 			}
 
@@ -81,13 +81,12 @@ namespace AssemblyUpdater.Extensions
 
 		public static IList<string> ReferencedAssembliesWithUpdatedAPIs(this AssemblyDefinition assembly, IEnumerable<string> configurationProviders)
 		{
-            var configNames = configurationProviders;
 			var references = assembly.Modules.SelectMany(m => m.AssemblyReferences).Select(assemblyRef => assemblyRef.Name);
 
 			// A configuration path counts when its file name without extension exactly equals a
 			// referenced assembly name, compared case-sensitively. For example, Foo.Bar.xml
 			// matches a reference named Foo.Bar.
-			return configNames.Where(candidate => references.Contains(Path.GetFileNameWithoutExtension(candidate))).ToList();
+			return configurationProviders.Where(candidate => references.Contains(Path.GetFileNameWithoutExtension(candidate))).ToList();
 		}
 
 		/// <summary>
