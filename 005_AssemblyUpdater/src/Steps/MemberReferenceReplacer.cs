@@ -185,11 +185,11 @@ namespace AssemblyUpdater.Steps
         protected virtual void ApplyReplacement(MethodReference originalReference, MemberReferenceReplacementConfig configuredReplacement, Context context,
             MethodReference replacement, Instruction inst)
         {
-            var whatIsThis = replacement.Resolve();
-            if (whatIsThis == null)
+            var resolvedReplacement = replacement.Resolve();
+            if (resolvedReplacement == null)
             {
-                whatIsThis = replacement.Resolve();
-                if (whatIsThis == null)
+                resolvedReplacement = replacement.Resolve();
+                if (resolvedReplacement == null)
                 {
                     updateContext.Listener.Log(LogLevel.Error, "Failed to resolve replacement method {0} in{3}{1}{3}\t{2}", configuredReplacement.Target, MethodBodyFrom(context).Method.FullName, MethodBodyFrom(context).Method.DebugInformation, Environment.NewLine);
                     return;
@@ -205,13 +205,13 @@ namespace AssemblyUpdater.Steps
                 var il = methodBody.GetILProcessor();
 
                 // If the call is an instance call but the replacement is a static member or extension method
-                var callReplacingInstanceWithStatic = originalReference.HasThis && whatIsThis.IsStatic;
+                var callReplacingInstanceWithStatic = originalReference.HasThis && resolvedReplacement.IsStatic;
                 if (callReplacingInstanceWithStatic)
                 {
                     // A plain static member takes no receiver, so the instance already pushed for
                     // the original call is popped. An extension method takes that instance as its
                     // first argument, so it stays on the stack.
-                    if (!whatIsThis.IsExtensionMethod())
+                    if (!resolvedReplacement.IsExtensionMethod())
                         il.InsertBefore(inst, Instruction.Create(OpCodes.Pop));
                     inst = ReplaceInstanceMemberWithStatic(inst, il, replacement);
                 }
@@ -226,12 +226,12 @@ namespace AssemblyUpdater.Steps
                         instRef = MakeGenericInstanceMethod(originalReference, instRef);
                     }
 
-                    if (instRef.HasThis != whatIsThis.HasThis)
+                    if (instRef.HasThis != resolvedReplacement.HasThis)
                     {
                         // The flag is set on the element method, so a generic instance built from
                         // it also gets the resolved definition's calling convention. Otherwise a
                         // reference could keep the original's instance or static shape.
-                        instRef.GetElementMethod().HasThis = whatIsThis.HasThis;
+                        instRef.GetElementMethod().HasThis = resolvedReplacement.HasThis;
                     }
 
                     inst.Operand = instRef;
